@@ -42,7 +42,7 @@ namespace XDXF2MT2007
    			for (int i = 0; i < directories.Length; i ++) {
 				// Each subfolder holding dict.xdxf becomes a sibling file. For example,
 				// folder\en-ru\dict.xdxf becomes folder\en-ru.dic.
-				string dirc = directories[i] + "\\dict.xdxf";
+				string dirc = Path.Combine(directories[i], "dict.xdxf");
 				string mtdDict = directories[i] + ".dic";
  				if (File.Exists(dirc))
    				{
