@@ -29,7 +29,7 @@ namespace XDXF2MT2007
         {
             errorMessage="";
             
-            if(Directory.Exists(mtFile)){
+            if(File.Exists(mtFile)){
                 File.Delete(mtFile);
             }
             
@@ -46,11 +46,15 @@ namespace XDXF2MT2007
 				string mtdDict = directories[i] + ".dic";
  				if (File.Exists(dirc))
    				{
-     				if (Directory.Exists(mtdDict))
+     				if (File.Exists(mtdDict))
      				{ 
      					File.Delete(mtdDict);
    					}      			
-   					ReadXmlFile(dirc, mtdDict);
+   					// A cancelled conversion stops the folder, so no later subfolder gets a file.
+   					if (!ReadXmlFile(dirc, mtdDict) && bw.CancellationPending)
+   					{
+   						return;
+   					}
   				}
 			}
         }
@@ -92,8 +96,9 @@ namespace XDXF2MT2007
             {
                 using (var cmd = new SQLiteCommand(conn)) 
                 {
+                    XmlTextReader reader=null;
                     try{
-                        XmlTextReader reader = new XmlTextReader (fileName);
+                        reader = new XmlTextReader (fileName);
                         // DTD processing is ignored and both resolvers are null, so loading never
                         // fetches external DTDs or entities.
                         reader.DtdProcessing = DtdProcessing.Ignore;
@@ -186,6 +191,9 @@ namespace XDXF2MT2007
                         reader.Close();
                     }catch(Exception ex){
                         errorMessage="Exception: "+ex.ToString();
+                        if(reader!=null){
+                            reader.Close();
+                        }
                         isReadSuccess=false;
                     }
                 }

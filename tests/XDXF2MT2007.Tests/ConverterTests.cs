@@ -53,7 +53,7 @@ namespace XDXF2MT2007.Tests
 			return rows;
 		}
 
-		/// <summary>Runs ProcessFile on a BackgroundWorker set up as Main sets it up.</summary>
+		/// <summary>Runs ProcessFile, or ProcessFolder when dic is null, on a BackgroundWorker set up as Main sets it up.</summary>
 		private static XDXF2MT2007Converter Convert(string xdxf, string dic, bool cancel, List<(string, int)> reports)
 		{
 			var bw = new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true };
@@ -65,7 +65,14 @@ namespace XDXF2MT2007.Tests
 				{
 					bw.CancelAsync();
 				}
-				converter.ProcessFile(xdxf, dic);
+				if (dic == null)
+				{
+					converter.ProcessFolder(xdxf);
+				}
+				else
+				{
+					converter.ProcessFile(xdxf, dic);
+				}
 			};
 			bw.ProgressChanged += (sender, e) =>
 			{
@@ -137,6 +144,14 @@ namespace XDXF2MT2007.Tests
 			Assert.Equal("Отменено пользователем.", converter.ErrorMessage);
 			Assert.Empty(Query(dic, "select * from dictionary"));
 			Assert.Empty(Query(dic, "select * from dictionary_description"));
+
+			Write("dicts/en-ru/dict.xdxf", EnRu);
+			Write("dicts/de-ru/dict.xdxf", EnRu);
+			string folder = Path.Combine(dir, "dicts");
+			converter = Convert(folder, null, true, new List<(string, int)>());
+
+			Assert.Equal("Отменено пользователем.", converter.ErrorMessage);
+			Assert.Empty(Query(Assert.Single(Directory.GetFiles(folder, "*.dic")), "select * from dictionary"));
 		}
 
 		[Fact]
