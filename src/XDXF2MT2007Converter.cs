@@ -42,16 +42,16 @@ namespace XDXF2MT2007
    			for (int i = 0; i < directories.Length; i ++) {
 				// Each subfolder holding dict.xdxf becomes a sibling file. For example,
 				// folder\en-ru\dict.xdxf becomes folder\en-ru.dic.
-				string dirc = Path.Combine(directories[i], "dict.xdxf");
-				string mtdDict = directories[i] + ".dic";
- 				if (File.Exists(dirc))
+				string xdxfFile = Path.Combine(directories[i], "dict.xdxf");
+				string mtFile = directories[i] + ".dic";
+ 				if (File.Exists(xdxfFile))
    				{
-     				if (File.Exists(mtdDict))
+     				if (File.Exists(mtFile))
      				{ 
-     					File.Delete(mtdDict);
+     					File.Delete(mtFile);
    					}      			
    					// A cancelled conversion stops the folder, so no later subfolder gets a file.
-   					if (!ReadXmlFile(dirc, mtdDict) && bw.CancellationPending)
+   					if (!ReadXmlFile(xdxfFile, mtFile) && bw.CancellationPending)
    					{
    						return;
    					}
@@ -72,16 +72,16 @@ namespace XDXF2MT2007
 
             conn.Open();
             
-            using(var mdsql = new SQLiteCommand("",conn))
+            using(var cmd = new SQLiteCommand("",conn))
             {
 				string sql="";
                 sql="create table dictionary(  original_word varchar, translated_word varchar)";
-				mdsql.CommandText =  sql;
-                mdsql.ExecuteNonQuery();
+				cmd.CommandText =  sql;
+                cmd.ExecuteNonQuery();
 				
                 sql="create table dictionary_description(description varchar)";
-				mdsql.CommandText =  sql;
-                mdsql.ExecuteNonQuery();
+				cmd.CommandText =  sql;
+                cmd.ExecuteNonQuery();
 			}
             
 			string root=AppDomain.CurrentDomain.BaseDirectory;
