@@ -74,20 +74,14 @@ namespace XDXF2MT2007
             
             using(var cmd = new SQLiteCommand("",conn))
             {
-				string sql="";
-                sql="create table dictionary(  original_word varchar, translated_word varchar)";
-				cmd.CommandText =  sql;
+                cmd.CommandText="create table dictionary(  original_word varchar, translated_word varchar)";
                 cmd.ExecuteNonQuery();
 				
-                sql="create table dictionary_description(description varchar)";
-				cmd.CommandText =  sql;
+                cmd.CommandText="create table dictionary_description(description varchar)";
                 cmd.ExecuteNonQuery();
 			}
             
-			string root=AppDomain.CurrentDomain.BaseDirectory;
-			Console.WriteLine(root);
-			
-            string fileName=xdxfFile;
+			Console.WriteLine(AppDomain.CurrentDomain.BaseDirectory);
 
             // All inserts and the index share one transaction, so only a complete run is
             // committed. Returning on cancellation skips Commit, so the transaction is rolled back
@@ -98,7 +92,7 @@ namespace XDXF2MT2007
                 {
                     XmlTextReader reader=null;
                     try{
-                        reader = new XmlTextReader (fileName);
+                        reader = new XmlTextReader (xdxfFile);
                         // DTD processing is ignored and both resolvers are null, so loading never
                         // fetches external DTDs or entities.
                         reader.DtdProcessing = DtdProcessing.Ignore;
